@@ -286,10 +286,11 @@ namespace SIPSorcery.SIP.App
                     return true;
                 case SIPMethodsEnum.INVITE:
                     _media!.SetRemoteDescription(request.Body);
+                    var local = _transport.LocalEndPointFor(request.RemoteSIPEndPoint!);
                     var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
-                    ok.Header["Contact"] = $"<sip:{dialogue.RemoteTarget.User}@{_transport.LocalEndPointFor(request.RemoteSIPEndPoint!)}>";
+                    ok.Header["Contact"] = $"<sip:{local}>";
                     ok.Header["Content-Type"] = "application/sdp";
-                    ok.Body = _media.CreateSdp(_transport.LocalEndPointFor(request.RemoteSIPEndPoint!).Address, answer: true);
+                    ok.Body = _media.CreateSdp(_descriptor?.MangleIPAddress ?? local.Address, answer: true);
                     _ = _transport.SendResponseAsync(ok);
                     var held = _media.RemoteDirection is "sendonly" or "inactive";
                     if (held != IsOnRemoteHold)

@@ -200,7 +200,9 @@ public sealed class ServicesHost : IDisposable
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 
-    private static string Base64Url(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string Base64Url(string text) => Base64Url(Encoding.UTF8.GetBytes(text));
+
+    private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Redeems an authorization code (checking PKCE) or a refresh token for new tokens.</summary>
     private (HttpStatusCode, string) Token(Dictionary<string, string> form, string tenant)
@@ -209,7 +211,7 @@ public sealed class ServicesHost : IDisposable
         string scope;
         if (form.GetValueOrDefault("grant_type") == "authorization_code" && _codes.TryRemove(form.GetValueOrDefault("code", ""), out var granted)
             && granted.ClientId == clientId
-            && (granted.Challenge == null || granted.Challenge == Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form.GetValueOrDefault("code_verifier", "")))).TrimEnd('=').Replace('+', '-').Replace('/', '_')))
+            && (granted.Challenge == null || granted.Challenge == Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(form.GetValueOrDefault("code_verifier", ""))))))
             scope = granted.Scope;
         else if (form.GetValueOrDefault("grant_type") == "refresh_token" && _refreshTokens.TryGetValue(form.GetValueOrDefault("refresh_token", ""), out var owner) && owner == clientId)
             scope = form.GetValueOrDefault("scope", "");
