@@ -34,6 +34,7 @@ namespace SIPSorcery.Media
         private readonly Socket _rtpSocket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         private readonly uint _ssrc = (uint)Random.Shared.Next();
         private ushort _sequence;
+        private int _sdpVersion;
         private uint _timestamp;
         private string _direction = "sendrecv";
         private IPEndPoint? _remoteRtp;
@@ -76,7 +77,7 @@ namespace SIPSorcery.Media
             };
             var port = ((IPEndPoint)_rtpSocket.LocalEndPoint!).Port;
             return "v=0\r\n" +
-                   $"o=- {_ssrc} {++_sequence} IN IP4 {address}\r\n" +
+                   $"o=- {_ssrc} {++_sdpVersion} IN IP4 {address}\r\n" +
                    "s=-\r\n" +
                    $"c=IN IP4 {address}\r\n" +
                    "t=0 0\r\n" +

@@ -278,9 +278,7 @@ namespace SIPSorcery.SIP.App
                 case SIPMethodsEnum.ACK:
                     return true;
                 case SIPMethodsEnum.BYE:
-                    Dialogue = null;
-                    IsOnLocalHold = IsOnRemoteHold = false;
-                    _media?.Close();
+                    EndDialogue();
                     _ = _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null));
                     OnCallHungup?.Invoke(dialogue);
                     return true;
@@ -326,10 +324,16 @@ namespace SIPSorcery.SIP.App
         {
             var dialogue = Dialogue;
             if (dialogue == null) return;
+            EndDialogue();
+            _ = _transport.SendRequestAsync(dialogue.RemoteEndPoint, InDialogueRequest(dialogue, SIPMethodsEnum.BYE), null);
+        }
+
+        /// <summary>Forgets the dialogue, both holds and the media, whichever side ended the call.</summary>
+        private void EndDialogue()
+        {
             Dialogue = null;
             IsOnLocalHold = IsOnRemoteHold = false;
             _media?.Close();
-            _ = _transport.SendRequestAsync(dialogue.RemoteEndPoint, InDialogueRequest(dialogue, SIPMethodsEnum.BYE), null);
         }
 
         public void PutOnHold() => SendReinvite(hold: true);
