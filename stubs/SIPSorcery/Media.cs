@@ -1,6 +1,6 @@
 // Stand-in for the SIPSorcery library (not served here): the media session of a call. It offers and
 // answers SDP (one audio stream, PCMU and telephone-event) and sends DTMF as RFC 4733 RTP events to
-// the far end's audio address. It carries no audio.
+// the far end's audio address, with the telephone-event type that the far end's SDP names. It carries no audio.
 using System;
 using System.Linq;
 using System.Net;
@@ -29,8 +29,6 @@ namespace SIPSorcery.Media
 
     public class VoIPMediaSession
     {
-        private const int TelephoneEventPayloadType = 101;
-
         private readonly Socket _rtpSocket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         private readonly uint _ssrc = (uint)Random.Shared.Next();
         private ushort _sequence;
@@ -38,6 +36,7 @@ namespace SIPSorcery.Media
         private uint _timestamp;
         private string _direction = "sendrecv";
         private IPEndPoint? _remoteRtp;
+        private int _telephoneEventPayloadType = 101;
 
         public VoIPMediaSession(MediaEndPoints mediaEndPoints)
         {
@@ -81,10 +80,10 @@ namespace SIPSorcery.Media
                    "s=-\r\n" +
                    $"c=IN IP4 {address}\r\n" +
                    "t=0 0\r\n" +
-                   $"m=audio {port} RTP/AVP 0 {TelephoneEventPayloadType}\r\n" +
+                   $"m=audio {port} RTP/AVP 0 {_telephoneEventPayloadType}\r\n" +
                    "a=rtpmap:0 PCMU/8000\r\n" +
-                   $"a=rtpmap:{TelephoneEventPayloadType} telephone-event/8000\r\n" +
-                   $"a=fmtp:{TelephoneEventPayloadType} 0-16\r\n" +
+                   $"a=rtpmap:{_telephoneEventPayloadType} telephone-event/8000\r\n" +
+                   $"a=fmtp:{_telephoneEventPayloadType} 0-16\r\n" +
                    $"a={direction}\r\n";
         }
 
@@ -96,6 +95,8 @@ namespace SIPSorcery.Media
             var media = lines.FirstOrDefault(l => l.StartsWith("m=audio "))?.Split(' ');
             if (address != null && media != null && IPAddress.TryParse(address, out var ip))
                 _remoteRtp = new IPEndPoint(ip, int.Parse(media[1]));
+            var telephoneEvent = lines.FirstOrDefault(l => l.StartsWith("a=rtpmap:") && l.Contains(" telephone-event/", StringComparison.OrdinalIgnoreCase));
+            if (telephoneEvent != null) _telephoneEventPayloadType = int.Parse(telephoneEvent[9..telephoneEvent.IndexOf(' ')]);
             RemoteDirection = lines.LastOrDefault(l => l is "a=sendrecv" or "a=sendonly" or "a=recvonly" or "a=inactive")?[2..] ?? "sendrecv";
         }
 
@@ -110,7 +111,7 @@ namespace SIPSorcery.Media
                 ushort duration = (ushort)(end ? 800 : 160);
                 var packet = new byte[16];
                 packet[0] = 0x80;
-                packet[1] = (byte)((i == 0 ? 0x80 : 0) | TelephoneEventPayloadType);
+                packet[1] = (byte)((i == 0 ? 0x80 : 0) | _telephoneEventPayloadType);
                 var sequence = ++_sequence;
                 packet[2] = (byte)(sequence >> 8);
                 packet[3] = (byte)sequence;

@@ -70,7 +70,7 @@ namespace SIPSorcery.SIP
             var hostPart = at >= 0 ? rest[(at + 1)..] : rest;
             var end = hostPart.IndexOfAny(new[] { ';', '?' });
             var host = end >= 0 ? hostPart[..end] : hostPart;
-            if (host.Length == 0 || host.Contains(' ')) throw new FormatException($"URI SIP no válida: {text}");
+            if (host.Length == 0 || host.Contains(' ') || user?.Length == 0) throw new FormatException($"URI SIP no válida: {text}");
             return new SIPURI(user, host, end >= 0 ? hostPart[(end + 1)..] : null);
         }
 

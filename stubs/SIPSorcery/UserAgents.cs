@@ -1,12 +1,13 @@
 // Stand-in for the SIPSorcery library (not served here): the call and registration user agents.
 // Calls: INVITE/ACK/BYE/CANCEL with SDP, hold by re-INVITE, REFER transfers and their NOTIFYs.
-// Registration: REGISTER with MD5 digest on 401/407, refreshed, and removed on Stop(true).
+// Registration: REGISTER with MD5 digest on 401/407, refreshed ahead of the granted expiry, and removed on Stop(true).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using SIPSorcery.Media;
@@ -400,6 +401,7 @@ namespace SIPSorcery.SIP.App
         private readonly CancellationTokenSource _cts = new();
         private int _cseq;
         private bool _registered;
+        private string _contactSent = "";
 
         public SIPRegistrationUserAgent(SIPTransport sipTransport, SIPEndPoint? outboundProxy, SIPURI sipAccountAOR, string authUsername,
             string password, string? realm, string registrarHost, SIPURI? contactURI, int expiry, string[]? customHeaders,
@@ -436,11 +438,15 @@ namespace SIPSorcery.SIP.App
 
         public void Start() => _ = Task.Run(RegistrationLoop);
 
-        /// <summary>Stops refreshing; with sendZeroExpiryRegister the binding is removed at the registrar.</summary>
+        /// <summary>
+        /// Stops refreshing; with sendZeroExpiryRegister the binding is removed at the registrar, digest retry included,
+        /// before this returns (at most a few seconds), so that a transport shut down right after has sent it.
+        /// </summary>
         public void Stop(bool sendZeroExpiryRegister = true)
         {
             _cts.Cancel();
-            if (sendZeroExpiryRegister && _registered) _ = RegisterAsync(0);
+            if (sendZeroExpiryRegister && _registered)
+                Task.WhenAny(Task.Run(() => RegisterAsync(0)), Task.Delay(TimeSpan.FromSeconds(3))).Wait();
         }
 
         private async Task RegistrationLoop()
@@ -448,7 +454,7 @@ namespace SIPSorcery.SIP.App
             var failures = 0;
             while (!_cts.IsCancellationRequested)
             {
-                int wait;
+                double wait;
                 try
                 {
                     var response = await RegisterAsync(_expiry);
@@ -458,7 +464,8 @@ namespace SIPSorcery.SIP.App
                         failures = 0;
                         _registered = true;
                         RegistrationSuccessful?.Invoke(_aor, response);
-                        wait = _expiry;
+                        var granted = GrantedExpiry(response);
+                        wait = Math.Max(granted - 5, granted / 2.0);
                     }
                     else if (response != null)
                     {
@@ -513,7 +520,7 @@ namespace SIPSorcery.SIP.App
                 register.Header["To"] = $"<{_aor}>";
                 register.Header["Call-ID"] = _callId;
                 register.Header["CSeq"] = $"{Interlocked.Increment(ref _cseq)} REGISTER";
-                register.Header["Contact"] = $"<{contact}>";
+                register.Header["Contact"] = _contactSent = $"<{contact}>";
                 register.Header["Expires"] = expires.ToString();
                 if (authorization != null)
                     register.Header[response!.StatusCode == 407 ? "Proxy-Authorization" : "Authorization"] = authorization;
@@ -523,6 +530,16 @@ namespace SIPSorcery.SIP.App
                 authorization = Digest.Authorization(challenge, _authUsername, _password, "REGISTER", register.URI.ToString());
             }
             return response;
+        }
+
+        /// <summary>The expiry the registrar granted: our Contact's expires parameter, else the Expires header, else the one asked for.</summary>
+        private int GrantedExpiry(SIPResponse response)
+        {
+            var contacts = response.Header.Lines.Where(l => l.Key.Equals("Contact", StringComparison.OrdinalIgnoreCase))
+                .SelectMany(l => l.Value.Split(',')).ToList();
+            var ours = contacts.FirstOrDefault(c => c.Contains(_contactSent, StringComparison.OrdinalIgnoreCase)) ?? contacts.FirstOrDefault();
+            var expires = Regex.Match(ours ?? "", @";\s*expires\s*=\s*(\d+)", RegexOptions.IgnoreCase);
+            return int.TryParse(expires.Success ? expires.Groups[1].Value : response.Header["Expires"], out var granted) && granted > 0 ? granted : _expiry;
         }
     }
 

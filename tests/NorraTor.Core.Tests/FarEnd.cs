@@ -60,8 +60,9 @@ public sealed class FarEnd : IDisposable
 
     public string Contact => $"Contact: <sip:far@127.0.0.1:{Port}>\r\n";
 
-    public string Sdp(string direction = "sendrecv") =>
-        $"v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio {((IPEndPoint)Rtp.Client.LocalEndPoint!).Port} RTP/AVP 0 101\r\na={direction}\r\n";
+    public string Sdp(string direction = "sendrecv", int telephoneEvent = 101) =>
+        $"v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio {((IPEndPoint)Rtp.Client.LocalEndPoint!).Port} RTP/AVP 0 {telephoneEvent}\r\n" +
+        $"a=rtpmap:{telephoneEvent} telephone-event/8000\r\na={direction}\r\n";
 
     public void Reply(string request, string status, string headers = "", string body = "")
     {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -90,9 +91,9 @@ public sealed class SipCallManagerTests : IDisposable
     private static string Md5(string s) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
     [Fact]
-    public async Task Registration_answers_the_digest_challenge_and_refreshes()
+    public async Task Registration_answers_the_digest_challenge_refreshes_before_the_granted_expiry_and_unregisters()
     {
-        await Start(s => s.RegistrationRefreshSeconds = 1);
+        await Start();
         var first = await _far.Receive("REGISTER");
         _far.Reply(first, "401 Unauthorized", "WWW-Authenticate: Digest realm=\"norra.test\",nonce=\"n0nce\",qop=\"auth\"\r\n");
         var second = await _far.Receive("REGISTER");
@@ -101,10 +102,17 @@ public sealed class SipCallManagerTests : IDisposable
         var expected = Md5($"{Md5("101:norra.test:secret")}:n0nce:{Field("nc")}:{Field("cnonce")}:auth:{Md5("REGISTER:" + Field("uri"))}");
         Assert.Equal(expected, Field("response"));
         Assert.Contains("sip:101@127.0.0.1", FarEnd.Header(second, "To"));
-        _far.Reply(second, "200 OK");
+        _far.Reply(second, "200 OK", $"Contact: {FarEnd.Header(second, "Contact")};expires=2\r\n");
+        var granted = Stopwatch.StartNew();
         await Seen("registered");
         Assert.True(_calls.IsRegistered);
-        _far.Reply(await _far.Receive("REGISTER"), "200 OK");
+        _far.Reply(await _far.Receive("REGISTER", "Expires: 300"), "200 OK");
+        Assert.True(granted.Elapsed < TimeSpan.FromSeconds(2));
+
+        var close = Task.Run(() => { _calls.Shutdown(); _transport.Dispose(); });
+        _far.Reply(await _far.Receive("REGISTER", "Expires: 0"), "401 Unauthorized", "WWW-Authenticate: Digest realm=\"norra.test\",nonce=\"n2\"\r\n");
+        Assert.Contains("nonce=\"n2\"", FarEnd.Header(await _far.Receive("REGISTER", "Expires: 0"), "Authorization"));
+        await close;
     }
 
     [Fact]
@@ -233,7 +241,7 @@ public sealed class SipCallManagerTests : IDisposable
         _far.Request("INVITE", callId, 10, body: _far.Sdp("sendonly"), toTag: "x");
         await Seen("remote hold");
         Assert.Contains("a=recvonly", await _far.Receive("SIP/2.0 200", "10 INVITE"));
-        _far.Request("INVITE", callId, 11, body: _far.Sdp(), toTag: "x");
+        _far.Request("INVITE", callId, 11, body: _far.Sdp(telephoneEvent: 96), toTag: "x");
         await Seen("remote resume");
 
         _calls.ToggleMute();
@@ -241,28 +249,34 @@ public sealed class SipCallManagerTests : IDisposable
         _calls.ToggleMute();
         Assert.Equal((1, 1, false), (_audio.Paused, _audio.Resumed, _calls.IsMuted));
 
+        Assert.Contains("a=rtpmap:96 telephone-event/8000", await _far.Receive("SIP/2.0 200", "11 INVITE"));
+
         await _calls.SendDtmfAsync(11);
         var rtp = (await _far.Rtp.ReceiveAsync(new CancellationTokenSource(5000).Token)).Buffer;
-        Assert.Equal((101, 11), (rtp[1] & 0x7F, (int)rtp[12]));
+        Assert.Equal((96, 11), (rtp[1] & 0x7F, (int)rtp[12]));
     }
 
     [Fact]
-    public async Task Blind_transfer_reports_a_failed_notify_and_hangs_up_on_200()
+    public async Task Blind_transfer_refuses_an_empty_target_reports_a_failed_notify_and_hangs_up_on_200()
     {
         await Start();
         var callId = FarEnd.Header(await Connected(), "Call-ID");
+        Assert.False(await _calls.BlindTransferAsync(""));
+        await Seen("Destino de transferencia no válido.", _status);
         var transfer = _calls.BlindTransferAsync("300");
         var refer = await _far.Receive("REFER", callId);
         Assert.Equal($"<sip:300@127.0.0.1:{_far.Port}>", FarEnd.Header(refer, "Refer-To"));
         _far.Reply(refer, "202 Accepted");
         Assert.True(await transfer);
 
+        _far.Request("NOTIFY", callId, 19, "Event: refer\r\nContent-Type: message/sipfrag\r\n", "SIP/2.0 100 Trying", toTag: "x");
         _far.Request("NOTIFY", callId, 20, "Event: refer\r\nContent-Type: message/sipfrag\r\n", "SIP/2.0 486 Busy Here", toTag: "x");
         await Seen("La transferencia no se pudo completar.", _status);
         Assert.True(_calls.IsCallActive);
         _far.Request("NOTIFY", callId, 21, "Event: refer\r\nContent-Type: message/sipfrag\r\n", "SIP/2.0 200 OK", toTag: "x");
         await _far.Receive("BYE", callId);
         await Seen("ended");
+        Assert.Single(_status, m => m == "La transferencia no se pudo completar.");
     }
 
     [Fact]

@@ -137,7 +137,7 @@ public class SipCallManager
                 // El destino respondió después de la transferencia, por lo que este lado se cuelga.
                 Hangup();
             }
-            else
+            else if (sipFrag?.Contains("SIP/2.0 1") != true)
             {
                 StatusMessage?.Invoke("La transferencia no se pudo completar.");
             }
