@@ -113,7 +113,7 @@ public sealed class ServicesHost : IDisposable
                 var payload = Encoding.UTF8.GetBytes(status == HttpStatusCode.Redirect ? "" : json);
                 var location = status == HttpStatusCode.Redirect ? $"Location: {json}\r\n" : "";
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                    $"HTTP/1.1 {(int)status} {status}\r\n{location}Content-Type: application/json; charset=utf-8\r\nContent-Length: {payload.Length}\r\n\r\n"));
+                    $"HTTP/1.1 {(int)status} {status}\r\n{location}Content-Type: {(json.StartsWith('<') ? "text/html" : "application/json")}; charset=utf-8\r\nContent-Length: {payload.Length}\r\n\r\n"));
                 await stream.WriteAsync(payload);
             }
         }
@@ -186,10 +186,16 @@ public sealed class ServicesHost : IDisposable
                     ["issuer"] = $"{authority}/v2.0",
                 }.ToJsonString());
             case "/oauth2/v2.0/authorize":
-                // The user always consents: the browser is sent back to the app with a one-use code.
+                // The user always consents: the browser is sent back to the app with a one-use code, in a form
+                // that posts itself for response_mode=form_post, else in the query of a redirect.
                 var code = NewToken();
                 _codes[code] = (query["client_id"], query["scope"], query.GetValueOrDefault("code_challenge"));
-                return (HttpStatusCode.Redirect, $"{query["redirect_uri"]}?code={code}&state={Uri.EscapeDataString(query.GetValueOrDefault("state", ""))}");
+                var state = query.GetValueOrDefault("state", "");
+                if (query.GetValueOrDefault("response_mode") == "form_post")
+                    return (HttpStatusCode.OK, "<!DOCTYPE html><html><body onload=\"document.forms[0].submit()\">" +
+                        $"<form method=\"post\" action=\"{WebUtility.HtmlEncode(query["redirect_uri"])}\"><input type=\"hidden\" name=\"code\" value=\"{code}\">" +
+                        $"<input type=\"hidden\" name=\"state\" value=\"{WebUtility.HtmlEncode(state)}\"><noscript><button>Continuar</button></noscript></form></body></html>");
+                return (HttpStatusCode.Redirect, $"{query["redirect_uri"]}?code={code}&state={Uri.EscapeDataString(state)}");
             case "/oauth2/v2.0/token" when method == "POST":
                 return Token(Form(body), tenant);
         }
