@@ -38,6 +38,9 @@ namespace SIPSorcery.SIP
 
         public IPEndPoint EndPoint { get; }
 
+        /// <summary>The host name this end point was resolved from, if any; a TLS server's certificate is checked against it.</summary>
+        internal string? ServerName { get; init; }
+
         /// <summary>Takes "ip" or "ip:port" (5060 when no port is given); a host name gives null.</summary>
         public static SIPEndPoint? TryParse(string text) =>
             IPEndPoint.TryParse(text.Trim(), out var ep) ? new SIPEndPoint(new IPEndPoint(ep.Address, ep.Port == 0 ? 5060 : ep.Port)) : null;
@@ -105,7 +108,7 @@ namespace SIPSorcery.SIP
             {
                 var addresses = await Dns.GetHostAddressesAsync(host, ct);
                 var chosen = addresses.FirstOrDefault(a => a.AddressFamily == (preferIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork)) ?? addresses.FirstOrDefault();
-                return chosen == null ? null : new SIPEndPoint(new IPEndPoint(chosen, port));
+                return chosen == null ? null : new SIPEndPoint(new IPEndPoint(chosen, port)) { ServerName = host };
             }
             catch (SocketException)
             {

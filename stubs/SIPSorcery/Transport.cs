@@ -1,10 +1,12 @@
-// Stand-in for the SIPSorcery library (not served here): the SIP transport, its UDP and TCP
-// channels, and the matching of responses to the requests that were sent. No TLS, no retransmission.
+// Stand-in for the SIPSorcery library (not served here): the SIP transport, its UDP, TCP and
+// client-side TLS channels, and the matching of responses to the requests that were sent. No retransmission.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -18,7 +20,8 @@ namespace SIPSorcery.SIP
         internal SIPTransport? Transport { get; set; }
         internal abstract IPEndPoint ListeningEndPoint { get; }
         internal abstract string Protocol { get; }
-        internal abstract Task SendAsync(IPEndPoint destination, byte[] data);
+        /// <summary>Sends to the destination; a TLS server there must hold a certificate for <paramref name="serverName"/>.</summary>
+        internal abstract Task SendAsync(IPEndPoint destination, byte[] data, string serverName);
         internal abstract void Close();
 
         protected void Deliver(IPEndPoint remote, string text) => Transport?.Receive(remote, text);
@@ -59,7 +62,7 @@ namespace SIPSorcery.SIP
             }
         }
 
-        internal override async Task SendAsync(IPEndPoint destination, byte[] data) => await _socket.SendToAsync(data, destination);
+        internal override async Task SendAsync(IPEndPoint destination, byte[] data, string serverName) => await _socket.SendToAsync(data, destination);
 
         internal override void Close()
         {
@@ -71,7 +74,7 @@ namespace SIPSorcery.SIP
     public class SIPTCPChannel : SIPChannel
     {
         private readonly TcpListener _listener;
-        private readonly ConcurrentDictionary<string, NetworkStream> _connections = new();
+        private readonly ConcurrentDictionary<string, Stream> _connections = new();
 
         public SIPTCPChannel(IPEndPoint endPoint, bool useDualMode)
         {
@@ -90,7 +93,7 @@ namespace SIPSorcery.SIP
                 while (true)
                 {
                     var client = await _listener.AcceptTcpClientAsync();
-                    _ = ReadLoop(client);
+                    _ = ReadLoop(client, null);
                 }
             }
             catch (Exception)
@@ -99,16 +102,19 @@ namespace SIPSorcery.SIP
             }
         }
 
-        /// <summary>Reads messages off one connection, each framed by its Content-Length.</summary>
-        private async Task ReadLoop(TcpClient client)
+        /// <summary>The stream of a connection: the socket's own here; <paramref name="serverName"/> is null for one made to this channel.</summary>
+        protected virtual Task<Stream> OpenAsync(TcpClient client, string? serverName) => Task.FromResult<Stream>(client.GetStream());
+
+        /// <summary>Reads messages off one connection, each framed by its Content-Length; an accepted one is opened here first.</summary>
+        private async Task ReadLoop(TcpClient client, Stream? stream)
         {
             var remote = (IPEndPoint)client.Client.RemoteEndPoint!;
-            var stream = client.GetStream();
-            _connections[remote.ToString()] = stream;
             var pending = new List<byte>();
             var buffer = new byte[8192];
             try
             {
+                stream ??= await OpenAsync(client, null);
+                _connections[remote.ToString()] = stream;
                 int read;
                 while ((read = await stream.ReadAsync(buffer)) > 0)
                 {
@@ -128,20 +134,29 @@ namespace SIPSorcery.SIP
             }
             catch (Exception)
             {
-                // The connection was closed.
+                // The connection was closed, or could not be opened.
+                client.Dispose();
             }
             _connections.TryRemove(remote.ToString(), out _);
         }
 
-        internal override async Task SendAsync(IPEndPoint destination, byte[] data)
+        internal override async Task SendAsync(IPEndPoint destination, byte[] data, string serverName)
         {
             if (!_connections.TryGetValue(destination.ToString(), out var stream))
             {
                 var client = new TcpClient(AddressFamily.InterNetwork);
-                await client.ConnectAsync(destination);
-                stream = client.GetStream();
+                try
+                {
+                    await client.ConnectAsync(destination);
+                    stream = await OpenAsync(client, serverName);
+                }
+                catch (Exception)
+                {
+                    client.Dispose();
+                    throw;
+                }
                 _connections[destination.ToString()] = stream;
-                _ = ReadLoop(client);
+                _ = ReadLoop(client, stream);
             }
             await stream.WriteAsync(data);
         }
@@ -150,6 +165,27 @@ namespace SIPSorcery.SIP
         {
             _listener.Stop();
             foreach (var stream in _connections.Values) stream.Close();
+        }
+    }
+
+    /// <summary>
+    /// SIP over TLS, client side: the connections this end opens are TLS, with the server's certificate checked
+    /// against the name it was reached by. It holds no certificate, so connections made to it are closed.
+    /// </summary>
+    public class SIPTLSChannel : SIPTCPChannel
+    {
+        public SIPTLSChannel(IPEndPoint endPoint, bool useDualMode) : base(endPoint, useDualMode)
+        {
+        }
+
+        internal override string Protocol => "TLS";
+
+        protected override async Task<Stream> OpenAsync(TcpClient client, string? serverName)
+        {
+            if (serverName == null) throw new NotSupportedException("Este canal TLS no tiene certificado de servidor.");
+            var tls = new SslStream(client.GetStream());
+            await tls.AuthenticateAsClientAsync(serverName);
+            return tls;
         }
     }
 
@@ -201,7 +237,7 @@ namespace SIPSorcery.SIP
         {
             var text = message.ToString();
             Logger.LogDebug("SIP enviado a {Destination}:\n{Message}", destination, text);
-            return Channel.SendAsync(destination.EndPoint, Encoding.UTF8.GetBytes(text));
+            return Channel.SendAsync(destination.EndPoint, Encoding.UTF8.GetBytes(text), destination.ServerName ?? destination.EndPoint.Address.ToString());
         }
 
         public Task SendResponseAsync(SIPResponse response) => SendAsync(response.RemoteSIPEndPoint!, response);

@@ -51,7 +51,14 @@ public sealed class FarEnd : IDisposable
 
     public bool Has(string start) { lock (_inbox) return _inbox.Any(m => m.Text.StartsWith(start)); }
 
-    public void Send(string text) => _udp.Send(Encoding.UTF8.GetBytes(text), Peer);
+    /// <summary>When set, what the far end sends goes on this TLS connection instead of UDP.</summary>
+    public Stream? Tls { get; set; }
+
+    public void Send(string text)
+    {
+        if (Tls != null) Tls.Write(Encoding.UTF8.GetBytes(text));
+        else _udp.Send(Encoding.UTF8.GetBytes(text), Peer);
+    }
 
     public static string Header(string message, string name) =>
         Regex.Match(message, $"^{name}: (.*?)\r$", RegexOptions.Multiline).Groups[1].Value;

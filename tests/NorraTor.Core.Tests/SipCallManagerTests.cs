@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using NorraTor.Core.Models;
@@ -128,6 +130,44 @@ public sealed class SipCallManagerTests : IDisposable
         _far.Reply(register, "403 Forbidden");
         await Seen("failed 403 Forbidden");
         Assert.False(_calls.IsRegistered);
+    }
+
+    [Fact]
+    public async Task Registration_over_TLS_runs_on_a_TLS_connection_to_the_registrar()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(certificate);
+        var registrar = new TcpListener(IPAddress.Loopback, 0);
+        registrar.Start();
+        try
+        {
+            await Start(s =>
+            {
+                s.Transport = SipTransportProtocol.TLS;
+                s.SipServer = $"127.0.0.1:{((IPEndPoint)registrar.LocalEndpoint).Port}";
+            });
+            using var connection = await registrar.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            using var tls = new SslStream(connection.GetStream());
+            await tls.AuthenticateAsServerAsync(certificate).WaitAsync(TimeSpan.FromSeconds(5));
+            var buffer = new byte[8192];
+            var register = Encoding.UTF8.GetString(buffer, 0, await tls.ReadAsync(buffer, new CancellationTokenSource(5000).Token));
+            Assert.StartsWith("SIP/2.0/TLS ", FarEnd.Header(register, "Via"));
+            _far.Tls = tls;
+            _far.Reply(register, "200 OK");
+            await Seen("registered");
+        }
+        finally
+        {
+            roots.Remove(certificate);
+            registrar.Stop();
+        }
     }
 
     [Fact]

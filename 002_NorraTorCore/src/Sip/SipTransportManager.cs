@@ -44,7 +44,7 @@ public class SipTransportManager : IDisposable
                         SIPTransport.AddSIPChannel(new SIPTCPChannel(endpoint, false));
                         break;
                     case SipTransportProtocol.TLS:
-                        SIPTransport.AddSIPChannel(new SIPTCPChannel(endpoint, false));
+                        SIPTransport.AddSIPChannel(new SIPTLSChannel(endpoint, false));
                         break;
                     case SipTransportProtocol.UDP:
                     default:
