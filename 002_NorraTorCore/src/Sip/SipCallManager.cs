@@ -87,8 +87,8 @@ public class SipCallManager
     /// <summary>Gets whether there is an active call.</summary>
     public bool IsCallActive => _userAgent.IsCallActive;
 
-    /// <summary>Gets whether the current call is on hold.</summary>
-    public bool IsOnHold => _userAgent.IsOnLocalHold || _userAgent.IsOnRemoteHold;
+    /// <summary>Gets whether this side has put the current call on hold (the far end's hold comes through RemotePutOnHold).</summary>
+    public bool IsOnHold => _userAgent.IsOnLocalHold;
 
     /// <summary>Gets whether there is an incoming call pending answer.</summary>
     public bool HasPendingIncomingCall => _pendingIncomingCall != null;
