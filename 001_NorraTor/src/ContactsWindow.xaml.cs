@@ -194,8 +194,15 @@ public partial class ContactsWindow : Window
         txtDynamicsPrompt.Text = "Conectando... revisa el navegador.";
         // The prompt bar is hidden on entry and only shown again if sign-in is still needed or a
         // source failed.
-        await TryLoadMicrosoftContactsAsync(allowInteractive: true);
-        btnConnectDynamics.IsEnabled = true;
+        try
+        {
+            await TryLoadMicrosoftContactsAsync(allowInteractive: true);
+        }
+        finally
+        {
+            // Also after a failure (for example a malformed tenant ID), so sign-in can be retried.
+            btnConnectDynamics.IsEnabled = true;
+        }
     }
 
     #region Filtros por fuente
