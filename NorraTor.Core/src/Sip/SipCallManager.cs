@@ -16,7 +16,7 @@ namespace NorraTor.Core.Sip;
 /// </summary>
 public class SipCallManager
 {
-    private static readonly Microsoft.Extensions.Logging.ILogger Logger = SIPSorcery.LogFactory.CreateLogger<SipCallManager>();
+    private static readonly ILogger Logger = SIPSorcery.LogFactory.CreateLogger<SipCallManager>();
 
     private readonly SIPTransport _sipTransport;
     private readonly SIPUserAgent _userAgent;
@@ -329,10 +329,10 @@ public class SipCallManager
         }
 
         _mediaSession = CreateMediaSession();
-        var uac = _pendingIncomingCall;
+        var uas = _pendingIncomingCall;
         _pendingIncomingCall = null;
 
-        return await _userAgent.Answer(uac, _mediaSession);
+        return await _userAgent.Answer(uas, _mediaSession);
     }
 
     /// <summary>

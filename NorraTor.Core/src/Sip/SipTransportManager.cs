@@ -14,7 +14,7 @@ namespace NorraTor.Core.Sip;
 /// </summary>
 public class SipTransportManager : IDisposable
 {
-    private static readonly Microsoft.Extensions.Logging.ILogger Logger = SIPSorcery.LogFactory.CreateLogger<SipTransportManager>();
+    private static readonly ILogger Logger = SIPSorcery.LogFactory.CreateLogger<SipTransportManager>();
 
     private bool _initialised;
 
@@ -54,7 +54,7 @@ public class SipTransportManager : IDisposable
             }
             catch (Exception ex)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ex, "No se pudo enlazar al puerto {Port}, se usará uno aleatorio.", settings.LocalSipPort);
+                Logger.LogWarning(ex, "No se pudo enlazar al puerto {Port}, se usará uno aleatorio.", settings.LocalSipPort);
                 SIPTransport.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(IPAddress.Any, 0), false));
             }
 
@@ -74,9 +74,9 @@ public class SipTransportManager : IDisposable
             if (!(IncomingCall?.Invoke(sipRequest) ?? false))
             {
                 // Nadie ha aceptado la llamada, así que se responde 486 Busy Here.
-                var tt = new UASInviteTransaction(SIPTransport, sipRequest, null, false);
-                var tresp = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.BusyHere, null);
-                tt.SendFinalResponse(tresp);
+                var transaction = new UASInviteTransaction(SIPTransport, sipRequest, null, false);
+                var busyResponse = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.BusyHere, null);
+                transaction.SendFinalResponse(busyResponse);
             }
         }
         else if (sipRequest.Method == SIPMethodsEnum.OPTIONS)
