@@ -15,11 +15,11 @@ namespace NorraTor;
 /// </summary>
 public partial class ContactsWindow : Window
 {
+    private readonly AccountSettings _settings;
     /// <summary>
     /// Holds every loaded contact from all sources; the source filter and search only narrow a view
     /// of it, so switching filters never reloads.
     /// </summary>
-    private readonly AccountSettings _settings;
     private List<Contact> _allContacts = new List<Contact>();
     /// <summary>
     /// Defaults to VpbxOnly, the first enum member, so the window opens showing only switchboard
@@ -318,7 +318,7 @@ public partial class ContactsWindow : Window
             _ => ("icono-agenda.png", "Extension de centralita", "Extension de la centralita")
         };
 
-        var row = new ContactRow
+        return new ContactRow
         {
             IconPath = $"pack://application:,,,/NorraTor;component/Images/{iconFile}",
             Name = !string.IsNullOrWhiteSpace(c.Name) ? c.Name : (c.Number ?? "Sin nombre"),
@@ -328,7 +328,6 @@ public partial class ContactsWindow : Window
             CanCall = hasNumber,
             CallOpacity = hasNumber ? 1.0 : 0.30
         };
-        return row;
     }
 
     private void BtnCall_Click(object sender, RoutedEventArgs e)

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace NorraTor.Core.Tests;
 
-/// <summary>SIP jobs through SipTransportManager and SipCallManager, joined as the main window joins them, against a far end on loopback.</summary>
+/// <summary>Registration, calls and transfers through SipTransportManager and SipCallManager, joined as the main window joins them, against a far end on loopback.</summary>
 public sealed class SipCallManagerTests : IDisposable
 {
     private readonly FarEnd _far = new();

@@ -46,7 +46,7 @@ namespace NorraTor.Dynamics
                 _rememberSession = rememberSession;
                 // The token cache is attached to a specific app instance, so a rebuilt app must
                 // register it again.
-                _cacheRegistered = false; // rebuilt app needs the cache registered again
+                _cacheRegistered = false;
             }
 
             if (rememberSession)

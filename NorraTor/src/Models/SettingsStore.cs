@@ -63,12 +63,10 @@ namespace NorraTor.Models
             // of decrypting.
             StoredSettingsDto dto = new()
             {
-                Settings = settings,
+                // Never write the plain password next to the encrypted blob.
+                Settings = CloneWithoutPassword(settings),
                 ProtectedPassword = string.IsNullOrEmpty(plainPassword) ? null : Protect(plainPassword),
             };
-
-            // Never write the plain password next to the encrypted blob.
-            dto.Settings = CloneWithoutPassword(settings);
 
             string json = JsonSerializer.Serialize(dto, new JsonSerializerOptions { WriteIndented = true });
             // Overwrites the whole file each save; exceptions propagate to the caller, unlike
